@@ -8,3 +8,4 @@ if ! dpkg -s $PACKAGES >/dev/null 2>&1; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PACKAGES >/dev/null
 fi
 dotnet build -nologo -v q tests/Tests.csproj
+dotnet build -nologo -v q example/Example.csproj

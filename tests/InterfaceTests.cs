@@ -1,10 +1,78 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Web_Printer;
 using Xunit;
 
+// The tests share Properties.Settings.Default, Global and the CUPS queues.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
-    public class InterfaceTests
+    /// <summary>
+    /// Each test runs Interface as a calling program does, against its own stand-in shop server.
+    /// </summary>
+    public class InterfaceTests : IDisposable
     {
+        private static readonly string Stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs");
+
+        private Process server;
+        private string Document;
+        private bool Error;
+        private string MessageHeader;
+        private string Message;
+
+        /// <summary>
+        /// Starts the server on a free port from a copy of shop.json, where Released false releases no register.
+        /// </summary>
+        private Interface Connect(string Password = "geheim", bool Released = true)
+        {
+            string data = Path.GetTempFileName();
+            string json = File.ReadAllText(Path.Combine(Stubs, "shop.json"));
+            File.WriteAllText(data, Released ? json : json.Replace("\"released\": true", "\"released\": false"));
+            int port = FreePort();
+            ProcessStartInfo info = new ProcessStartInfo("python3", Path.Combine(Stubs, "server.py") + " " + port + " " + data);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            server = Process.Start(info);
+            server.StandardOutput.ReadLine();
+            return Login(port, Password);
+        }
+
+        private static Interface Login(int Port, string Password)
+        {
+            Web_Printer.Properties.Settings.Default.URL = "http://127.0.0.1:" + Port + "/";
+            Web_Printer.Properties.Settings.Default.Email = "salon@example.com";
+            Web_Printer.Properties.Settings.Default.Password = Password;
+            return new Interface();
+        }
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private Hashtable Get(Interface web, Interface.RequestType Type)
+        {
+            Document = string.Empty;
+            Error = false;
+            MessageHeader = string.Empty;
+            Message = string.Empty;
+            return web.GetData(Type, ref Document, ref Error, ref MessageHeader, ref Message);
+        }
+
+        public void Dispose()
+        {
+            if (server != null && !server.HasExited) server.Kill();
+        }
+
         [Fact]
         public void SetUrlVariablesRefusesEmptyOrBlankKey()
         {
@@ -12,6 +80,140 @@ namespace Tests
             Assert.False(web.SetUrlVariables("", "1"));
             Assert.False(web.SetUrlVariables("   ", "1"));
             Assert.True(web.SetUrlVariables(" cashregister ", " 1 "));
+        }
+
+        [Fact]
+        public void CheckServerConnectionReachesTheServer()
+        {
+            Interface web = Connect();
+            Get(web, Interface.RequestType.CheckServerConnection);
+            Assert.False(Error);
+            Assert.Contains("[MSG-00]", Document);
+        }
+
+        [Fact]
+        public void CheckUserLoginDataGivesTheSalon()
+        {
+            Interface web = Connect();
+            Assert.Equal("Salon Haarscharf", web.GetData(Interface.RequestType.CheckUserLoginData)["salon"]);
+        }
+
+        [Fact]
+        public void CashregisterListShowsReleasedRegistersAndTheirAutoprint()
+        {
+            Interface web = Connect();
+            Hashtable data = Get(web, Interface.RequestType.GetAllCaschregisterFromSalon);
+            Assert.Single(data);
+            Assert.Equal("1;Kasse Empfang;0", data["cashregister_000"]);
+
+            web.SetUrlVariables("cashregister", "1");
+            web.SetUrlVariables("autoprint", "1");
+            Get(web, Interface.RequestType.SetCashregisterWebPrinterStatus);
+            Assert.False(Error);
+            Assert.Equal("1;Kasse Empfang;1", Get(web, Interface.RequestType.GetAllCaschregisterFromSalon)["cashregister_000"]);
+        }
+
+        [Fact]
+        public void InvoiceCountersMoveWhatGetInvoiceGives()
+        {
+            Interface web = Connect();
+            web.SetUrlVariables(" cashregister ", " 1 ");
+            Hashtable data = Get(web, Interface.RequestType.GetInvoice);
+            Assert.Equal(new object[] { "17", "1", "0" }, new object[] { data["invoice"], data["print_number"], data["cancellation_print_number"] });
+
+            web.SetUrlVariables("invoice", "17");
+            Get(web, Interface.RequestType.ReduceInvoicePageNumber);
+            Assert.Equal("18", Get(web, Interface.RequestType.GetInvoice)["invoice"]);
+
+            Get(web, Interface.RequestType.ExpandCancellationPageNumber);
+            data = Get(web, Interface.RequestType.GetInvoice);
+            Assert.Equal(new object[] { "17", "0", "1" }, new object[] { data["invoice"], data["print_number"], data["cancellation_print_number"] });
+
+            Get(web, Interface.RequestType.ReduceCancellationPageNumber);
+            Get(web, Interface.RequestType.ExpandInvoicePageNumber);
+            data = Get(web, Interface.RequestType.GetInvoice);
+            Assert.Equal(new object[] { "17", "1", "0" }, new object[] { data["invoice"], data["print_number"], data["cancellation_print_number"] });
+        }
+
+        [Fact]
+        public void DayReportCountersMoveWhatGetDayReportGives()
+        {
+            Interface web = Connect();
+            web.SetUrlVariables("cashregister", "1");
+            Hashtable data = Get(web, Interface.RequestType.GetDayReport);
+            Assert.Equal(new object[] { "5", "1" }, new object[] { data["dayreport"], data["print_number"] });
+
+            web.SetUrlVariables("dayreport", "5");
+            Get(web, Interface.RequestType.ReduceDayReportPageNumber);
+            Assert.Empty(Get(web, Interface.RequestType.GetDayReport));
+            Assert.False(Error);
+
+            Get(web, Interface.RequestType.ExpandDayReportPageNumber);
+            Assert.Equal("1", Get(web, Interface.RequestType.GetDayReport)["print_number"]);
+        }
+
+        [Fact]
+        public void ErrorMessageIsSentAndCancelled()
+        {
+            Interface web = Connect();
+            web.SetUrlVariables("emsg", "Papier leer");
+            Get(web, Interface.RequestType.SendErrorMsg);
+            web.ResetUrlVariables();
+            Get(web, Interface.RequestType.SendErrorMsgReset);
+            server.Kill();
+            string output = server.StandardOutput.ReadToEnd();
+            Assert.Contains("error message from Salon Haarscharf: Papier leer", output);
+            Assert.Contains("error message from Salon Haarscharf cancelled", output);
+        }
+
+        [Fact]
+        public void WrongPasswordIsDenied()
+        {
+            Interface web = Connect("falsch");
+            Assert.Empty(Get(web, Interface.RequestType.CheckUserLoginData));
+            Assert.Equal("Zugriff verweigert", MessageHeader);
+            Assert.StartsWith("Ihre Zugangsdaten sind fehlerhaft", Message);
+        }
+
+        [Fact]
+        public void NoReleasedCashregisterIsAnError()
+        {
+            Interface web = Connect("geheim", false);
+            Assert.Empty(Get(web, Interface.RequestType.GetAllCaschregisterFromSalon));
+            Assert.True(Error);
+            Assert.Equal("Registrierkasse", MessageHeader);
+        }
+
+        [Fact]
+        public void NoInvoiceGivesEmptyTableWithoutError()
+        {
+            Interface web = Connect();
+            web.SetUrlVariables("cashregister", "2");
+            Assert.Empty(Get(web, Interface.RequestType.GetInvoice));
+            Assert.False(Error);
+        }
+
+        [Fact]
+        public void ResetUrlVariablesDropsTheParameters()
+        {
+            Interface web = Connect();
+            web.SetUrlVariables("cashregister", "1");
+            Assert.NotEmpty(Get(web, Interface.RequestType.GetInvoice));
+            web.ResetUrlVariables();
+            Assert.Empty(Get(web, Interface.RequestType.GetInvoice));
+            Assert.True(Error);
+            Assert.Equal("Interner Fehler - Fehlende Parameter", MessageHeader);
+        }
+
+        [Fact]
+        public void NoServerIsATimeout()
+        {
+            Global.ServerConnection = Global.Connection.Connected;
+            Interface web = Login(FreePort(), "geheim");
+            Get(web, Interface.RequestType.CheckServerConnection);
+            Assert.True(Error);
+            Assert.Equal("Timeout", MessageHeader);
+            Assert.Equal(Global.Connection.Waith, Global.ServerConnection);
         }
     }
 }

@@ -66,6 +66,8 @@ namespace System.Windows.Forms
         public void Print()
         {
             string text = WebUtility.HtmlDecode(Regex.Replace(DocumentText, "<!--.*?-->|<[^>]*>", "", RegexOptions.Singleline));
+            // Mono reads the default printer again only when the printers are listed.
+            PrinterSettings.StringCollection printers = PrinterSettings.InstalledPrinters;
             PrintDocument document = new PrintDocument();
             document.PrintPage += (sender, e) => e.Graphics.DrawString(text, Font, Brushes.Black, e.MarginBounds);
             document.Print();

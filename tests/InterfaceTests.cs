@@ -1,9 +1,13 @@
 using System;
 using System.Collections;
+using System.Drawing.Printing;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using Microsoft.Win32;
 using Web_Printer;
 using Xunit;
 
@@ -68,9 +72,32 @@ namespace Tests
             return web.GetData(Type, ref Document, ref Error, ref MessageHeader, ref Message);
         }
 
+        private static string Run(string Command, string Arguments)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Command, Arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+
+        private Interface ConnectAndGetInvoice()
+        {
+            Global.Standarddrucker = "Kasse";
+            Interface web = Connect();
+            web.SetUrlVariables("cashregister", "1");
+            Get(web, Interface.RequestType.GetInvoice);
+            return web;
+        }
+
         public void Dispose()
         {
             if (server != null && !server.HasExited) server.Kill();
+            Run("cancel", "-a");
         }
 
         [Fact]
@@ -158,12 +185,12 @@ namespace Tests
             Interface web = Connect();
             web.SetUrlVariables("emsg", "Papier leer");
             Get(web, Interface.RequestType.SendErrorMsg);
+            Assert.False(Error);
+            Assert.Equal("error message from Salon Haarscharf: Papier leer", server.StandardOutput.ReadLine());
             web.ResetUrlVariables();
             Get(web, Interface.RequestType.SendErrorMsgReset);
-            server.Kill();
-            string output = server.StandardOutput.ReadToEnd();
-            Assert.Contains("error message from Salon Haarscharf: Papier leer", output);
-            Assert.Contains("error message from Salon Haarscharf cancelled", output);
+            Assert.False(Error);
+            Assert.Equal("error message from Salon Haarscharf cancelled", server.StandardOutput.ReadLine());
         }
 
         [Fact]
@@ -214,6 +241,55 @@ namespace Tests
             Assert.True(Error);
             Assert.Equal("Timeout", MessageHeader);
             Assert.Equal(Global.Connection.Waith, Global.ServerConnection);
+        }
+
+        [Fact]
+        public void PrintSwitchesToTheConfiguredPrinterAndPrintsTheInvoice()
+        {
+            Run("lpadmin", "-d Buero");
+            // Mono reads the default printer again only when the printers are listed.
+            Assert.Contains("Buero", PrinterSettings.InstalledPrinters.Cast<string>());
+            Interface web = ConnectAndGetInvoice();
+            DateTime start = DateTime.Now;
+            Assert.Equal(Interface.PrintStatusValue.PrintOk, web.Print());
+            Assert.Contains("Kasse", Run("lpstat", "-d"));
+
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            string text = string.Empty;
+            for (int i = 0; i < 100 && text.IndexOf("Rechnung Nr. 17") == -1; i++)
+            {
+                Thread.Sleep(200);
+                foreach (string pdf in Directory.Exists(folder) ? Directory.GetFiles(folder, "*.pdf") : new string[0])
+                {
+                    if (File.GetLastWriteTime(pdf) >= start) text += Run("pdftotext", pdf + " -");
+                }
+            }
+            Assert.Contains("Rechnung Nr. 17", text);
+        }
+
+        [Fact]
+        public void WaitingJobBlocksPrinting()
+        {
+            Interface web = ConnectAndGetInvoice();
+            Run("lp", "-d Kasse -H hold " + Path.Combine(Stubs, "shop.json"));
+            string jobs = Run("lpstat", "-W all -o");
+            Assert.Equal(Interface.PrintStatusValue.OpenPrintJobs, web.Print());
+            Assert.Equal(jobs, Run("lpstat", "-W all -o"));
+        }
+
+        [Fact]
+        public void PrintWithoutDocumentPrintsNothing()
+        {
+            Global.Standarddrucker = "Kasse";
+            Assert.Equal(Interface.PrintStatusValue.NoDocument, new Interface().Print());
+        }
+
+        [Fact]
+        public void PrintWithoutPageSetupKeyIsAnInternetExplorerError()
+        {
+            Interface web = ConnectAndGetInvoice();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Internet Explorer\PageSetup");
+            Assert.Equal(Interface.PrintStatusValue.InternetExplorerError, web.Print());
         }
     }
 }

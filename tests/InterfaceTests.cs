@@ -38,10 +38,7 @@ namespace Tests
             string json = File.ReadAllText(Path.Combine(Stubs, "shop.json"));
             File.WriteAllText(data, Released ? json : json.Replace("\"released\": true", "\"released\": false"));
             int port = FreePort();
-            ProcessStartInfo info = new ProcessStartInfo("python3", Path.Combine(Stubs, "server.py") + " " + port + " " + data);
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            server = Process.Start(info);
+            server = Start("python3", Path.Combine(Stubs, "server.py") + " " + port + " " + data);
             server.StandardOutput.ReadLine();
             return Login(port, Password);
         }
@@ -72,16 +69,19 @@ namespace Tests
             return web.GetData(Type, ref Document, ref Error, ref MessageHeader, ref Message);
         }
 
-        private static string Run(string Command, string Arguments)
+        private static Process Start(string Command, string Arguments)
         {
             ProcessStartInfo info = new ProcessStartInfo(Command, Arguments);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
-            using (Process process = Process.Start(info))
+            return Process.Start(info);
+        }
+
+        private static string Run(string Command, string Arguments)
+        {
+            using (Process process = Start(Command, Arguments))
             {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
+                return process.StandardOutput.ReadToEnd();
             }
         }
 

@@ -40,6 +40,7 @@ namespace Tests
             int port = FreePort();
             server = Start("python3", Path.Combine(Stubs, "server.py") + " " + port + " " + data);
             server.StandardOutput.ReadLine();
+            File.Delete(data);
             return Login(port, Password);
         }
 

@@ -4,8 +4,8 @@
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Net;
-using System.Text.RegularExpressions;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace System.Windows.Forms

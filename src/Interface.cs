@@ -246,8 +246,8 @@ namespace Web_Printer
             string trim;
 
             // Status codes are searched only in the first 500 characters. A code placed later in a
-            // long answer is not recognised, and the data parsing below also works only on this
-            // prefix.
+            // long answer is not recognised. Invoice and day report entries are read from the whole
+            // document.
             if (Document.Length > 500)
             {
                 trim = Document.Substring(0, 500);
@@ -363,7 +363,7 @@ namespace Web_Printer
                     break;
                 case RequestType.GetInvoice:
                 case RequestType.GetDayReport:
-                    System.Collections.Generic.List<string> tmp1 = Global.GetValues1(trim);
+                    System.Collections.Generic.List<string> tmp1 = Global.GetValues1(Document);
                     for (int i = 0; i < tmp1.Count; i++)
                     {
                         try

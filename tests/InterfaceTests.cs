@@ -164,6 +164,20 @@ namespace Tests
         }
 
         [Fact]
+        public void LongInvoiceKeepsTheEntriesPastItsFirst500Characters()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "index.html"), "<html><body>" + new string('-', 500) + "<!-- [MSG-00][invoice:17][print_number:1] --></body></html>");
+            int port = FreePort();
+            server = Start("python3", "-u -m http.server " + port + " --bind 127.0.0.1 --directory " + folder);
+            server.StandardOutput.ReadLine();
+            Hashtable data = Get(Login(port, "geheim"), Interface.RequestType.GetInvoice);
+            Directory.Delete(folder, true);
+            Assert.Equal("1", data["print_number"]);
+        }
+
+        [Fact]
         public void DayReportCountersMoveWhatGetDayReportGives()
         {
             Interface web = Connect();

@@ -368,10 +368,10 @@ namespace Web_Printer
                     {
                         try
                         {
-                            // Entries are split at ':' into key and value. Anything after a second
-                            // ':' is dropped. Entries without a ':' and duplicate keys throw, and
-                            // are silently skipped.
-                            string[] tmp = (tmp1[i]).Split(':');
+                            // Entries are split at the first ':' into key and value, so the value
+                            // keeps any further ':'. Entries without a ':' and duplicate keys throw,
+                            // and are silently skipped.
+                            string[] tmp = (tmp1[i]).Split(new char[] { ':' }, 2);
                             Data.Add(tmp[0], tmp[1]);
                         }
                         catch

@@ -503,7 +503,10 @@ namespace Web_Printer
                 {
                     N++;
                 }
+                mo.Dispose();
             }
+            moccollectionLocal.Dispose();
+            mosearcherLocal.Dispose();
             return N == 0;
         }
     }

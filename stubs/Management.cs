@@ -1,19 +1,26 @@
 // Stand-in for WMI's print-job query, which Mono does not implement: each job still waiting in
-// the CUPS queues (`lpstat -o`) becomes one object whose "Name" names its queue.
+// the CUPS queues (`lpstat -o`) becomes one object whose "Name" names its queue. They hold no
+// WMI resources, so Dispose has nothing to release.
 using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace System.Management
 {
-    public class ManagementObject : Dictionary<string, object>
+    public class ManagementObject : Dictionary<string, object>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : List<ManagementObject>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public ManagementObjectSearcher(string queryString)
         {
@@ -41,6 +48,10 @@ namespace System.Management
                 lpstat.WaitForExit();
             }
             return jobs;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -32,16 +32,16 @@ namespace Web_Printer
             return key.ToString();
         }
 
-        public static List<string> GetValues1(string Text)
+        public static List<string> GetValues(string Text)
         {
-            return GetValues1(Text, "[", "]");
+            return GetValues(Text, "[", "]");
         }
 
         /// <summary>
         /// Every piece of Text between an occurrence of Start and the next End after it, left to
         /// right. Each search goes on after the End just found.
         /// </summary>
-        public static List<string> GetValues1(string Text, string Start, string End)
+        public static List<string> GetValues(string Text, string Start, string End)
         {
             List<string> Values = new List<string>();
             int i = Text.IndexOf(Start);

@@ -326,7 +326,7 @@ namespace Web_Printer
                     {
                         try
                         {
-                            Data.Add("salon", Global.GetValues1(trim, ":", "]")[0]);
+                            Data.Add("salon", Global.GetValues(trim, ":", "]")[0]);
                         }
                         catch
                         {
@@ -344,7 +344,7 @@ namespace Web_Printer
                         // Each {...} block becomes one entry named cashregister_000,
                         // cashregister_001 and so on. The three-digit key keeps the entries
                         // sortable up to 1000 registers.
-                        System.Collections.Generic.List<string> tmp = Global.GetValues1(trim, "{", "}");
+                        System.Collections.Generic.List<string> tmp = Global.GetValues(trim, "{", "}");
                         for (int i = 0; i < tmp.Count; i++)
                         {
                             try
@@ -363,7 +363,7 @@ namespace Web_Printer
                     break;
                 case RequestType.GetInvoice:
                 case RequestType.GetDayReport:
-                    System.Collections.Generic.List<string> tmp1 = Global.GetValues1(Document);
+                    System.Collections.Generic.List<string> tmp1 = Global.GetValues(Document);
                     for (int i = 0; i < tmp1.Count; i++)
                     {
                         try

@@ -344,12 +344,12 @@ namespace Web_Printer
                         // Each {...} block becomes one entry named cashregister_000,
                         // cashregister_001 and so on. The three-digit key keeps the entries
                         // sortable up to 1000 registers.
-                        System.Collections.Generic.List<string> tmp = Global.GetValues(trim, "{", "}");
-                        for (int i = 0; i < tmp.Count; i++)
+                        System.Collections.Generic.List<string> cashregisters = Global.GetValues(trim, "{", "}");
+                        for (int i = 0; i < cashregisters.Count; i++)
                         {
                             try
                             {
-                                Data.Add("cashregister_" + i.ToString("000"), tmp[i]);
+                                Data.Add("cashregister_" + i.ToString("000"), cashregisters[i]);
 
                             }
                             catch
@@ -363,16 +363,16 @@ namespace Web_Printer
                     break;
                 case RequestType.GetInvoice:
                 case RequestType.GetDayReport:
-                    System.Collections.Generic.List<string> tmp1 = Global.GetValues(Document);
-                    for (int i = 0; i < tmp1.Count; i++)
+                    System.Collections.Generic.List<string> entries = Global.GetValues(Document);
+                    for (int i = 0; i < entries.Count; i++)
                     {
                         try
                         {
                             // Entries are split at the first ':' into key and value, so the value
                             // keeps any further ':'. Entries without a ':' and duplicate keys throw,
                             // and are silently skipped.
-                            string[] tmp = (tmp1[i]).Split(new char[] { ':' }, 2);
-                            Data.Add(tmp[0], tmp[1]);
+                            string[] pair = entries[i].Split(new char[] { ':' }, 2);
+                            Data.Add(pair[0], pair[1]);
                         }
                         catch
                         {
@@ -493,13 +493,13 @@ namespace Web_Printer
                 
                 // A job without a Name property would throw here. The exception is not caught in
                 // this method and reaches Print.
-                string v1 = mo["Name"].ToString().ToLower();
-                string v2 = Global.Standarddrucker.ToLower();
+                string jobName = mo["Name"].ToString().ToLower();
+                string printerName = Global.Standarddrucker.ToLower();
 
                 // Job names are compared case-insensitively with substring matching in both
                 // directions, so a partial name on either side counts as a match. Any matching job
                 // blocks printing.
-                if (v1.IndexOf(v2) > -1 || v2.IndexOf(v1) > -1)
+                if (jobName.IndexOf(printerName) > -1 || printerName.IndexOf(jobName) > -1)
                 {
                     N++;
                 }

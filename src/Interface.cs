@@ -6,10 +6,6 @@ using Microsoft.Win32;
 using System.Drawing.Printing;
 using System.Runtime.InteropServices;
 
-
-
-using System.Drawing.Imaging;
-
 //refer  System.Management
 namespace Web_Printer
 {
@@ -61,13 +57,13 @@ namespace Web_Printer
         [DllImport("winspool.drv", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool SetDefaultPrinter(string Name);
 
-        private System.Windows.Forms.WebBrowser wb;
+        private WebBrowser wb;
 
         private Hashtable urlVars;
 
         public Interface()
         {
-            wb = new System.Windows.Forms.WebBrowser();
+            wb = new WebBrowser();
         }
 
         public void ResetUrlVariables()
@@ -195,7 +191,7 @@ namespace Web_Printer
             // The Time parameter makes every request URL distinct, so the browser cannot answer
             // from its cache. The absolute URI flag means the string is passed on without further
             // escaping.
-            System.Uri uri = new System.Uri(url + put + "&Time=" + DateTime.Now.ToUniversalTime(), true);
+            Uri uri = new Uri(url + put + "&Time=" + DateTime.Now.ToUniversalTime(), true);
             wb.Url = uri;
             wb.Navigate(uri);
 
@@ -224,7 +220,7 @@ namespace Web_Printer
 
             // The document text has already been copied, so moving to a blank page here does not
             // affect the returned Document.
-            wb.Navigate(new System.Uri("about:blank"));
+            wb.Navigate(new Uri("about:blank"));
             // Fehler prüfen
             // kleinste gültige Antwort 
             if (Document.Length < 12)
@@ -470,7 +466,7 @@ namespace Web_Printer
                     SetDefaultPrinter(Global.Standarddrucker);
                 }
 
-                pd = new System.Drawing.Printing.PrintDocument();
+                pd = new PrintDocument();
                 if (pd.PrinterSettings.IsValid)
                 {
                     return true;
